@@ -120,8 +120,9 @@ static void command(Printer *p, const char *line)
             mkdir(path, 0755);
             *s = '/';
         }
+        const char *size = strstr(line, "SIZE=");
         p->download = fopen(path, "wb");
-        p->left = strstr(line, "SIZE=") ? atol(strstr(line, "SIZE=") + 5) : 0;
+        p->left = size ? atol(size + 5) : 0;
         if (p->left <= 0 && p->download)
         {
             fclose(p->download);
@@ -185,9 +186,10 @@ static void receive(Printer *p, const unsigned char *buf, size_t size)
 BOOL OpenPrinterA(const char *name, Printer **phPrinter, void *pDefault)
 {
     char dir[4096];
+    const char *root = getenv("ROGUE_PRINTERS");
     struct stat st;
     Printer *p;
-    snprintf(dir, sizeof dir, "%s/%s", getenv("ROGUE_PRINTERS") ? getenv("ROGUE_PRINTERS") : ".", name ? name : "");
+    snprintf(dir, sizeof dir, "%s/%s", root ? root : ".", name ? name : "");
     if (!name || !*name || stat(dir, &st) || !S_ISDIR(st.st_mode))
     {
         errno = ERROR_INVALID_PRINTER_NAME;
