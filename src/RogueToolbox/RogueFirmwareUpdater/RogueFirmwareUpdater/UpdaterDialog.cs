@@ -415,7 +415,7 @@ namespace RogueFirmwareUpdater
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonJobs_Click(object sender, EventArgs e)
         {
             string bufResult = ""; 
             FolderBrowserDialog folderSelected = new FolderBrowserDialog();
