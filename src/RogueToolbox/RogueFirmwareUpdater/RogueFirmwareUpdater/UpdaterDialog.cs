@@ -69,7 +69,7 @@ namespace RogueFirmwareUpdater
                 UInt32 cbNeeded = 0;
                 RawPrinterHelper.PRINTER_INFO_2 pinf = new RawPrinterHelper.PRINTER_INFO_2();
                 if (0 == RawPrinterHelper.GetPrinter(printerName, out pinf, out cbNeeded) && pinf.pDriverName != null) {
-                    if (pinf.pDriverName.Equals("" + "RenreVo Rogue Trac") || pinf.pDriverName.Equals("" + "RenreVo Rogue Sheet")) {
+                    if (pinf.pDriverName.Equals("RenreVo Rogue Trac") || pinf.pDriverName.Equals("RenreVo Rogue Sheet")) {
                         int val = comboPrinters.Items.Add(printerName);
                         if (RawPrinterHelper.HasConnection(printerName)) {
                             connectedPrinter = val;
@@ -84,7 +84,7 @@ namespace RogueFirmwareUpdater
                     currentPrinter = "" + comboPrinters.SelectedItem;
                     // attempt to set registry
                     try {
-                        rkName.CreateSubKey("SOFTWARE\\RenreVo\\RogueToolbox").SetValue("CurrentPrinter", "" + currentPrinter, RegistryValueKind.String);
+                        rkName.CreateSubKey("SOFTWARE\\RenreVo\\RogueToolbox").SetValue("CurrentPrinter", currentPrinter, RegistryValueKind.String);
                     }
                     catch (Exception) { }
                 }
@@ -176,7 +176,7 @@ namespace RogueFirmwareUpdater
             int retries = 10;
             while (--retries > 0)
             {
-                if (0 == RawPrinterHelper.ReadFromPrinter(szPrinterName, buf, 1600 * 2, out dwCount) && dwCount > 0)
+                if (0 == RawPrinterHelper.ReadFromPrinter(szPrinterName, buf, buf.Length, out dwCount) && dwCount > 0)
                 {
                     szResult = UTF8Encoding.UTF8.GetString(buf);
                     break;
